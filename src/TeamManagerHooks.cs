@@ -187,16 +187,16 @@ namespace UncapPlayerLevel
 
             if (previousLevel == level) return;
 
-            // Bodies are told about the change before the new level is stored, and a level-up
+            // The new level is stored before the bodies are told, so they take it, and a level-up
             // event fires only when the level went up.
+            teamManager.teamLevels[index] = level;
+
             var members = TeamComponent.GetTeamMembers(teamIndex);
             for (var i = 0; i < members.Count; i++)
             {
                 var body = members[i].GetComponent<CharacterBody>();
                 if (body) body.OnTeamLevelChanged();
             }
-
-            teamManager.teamLevels[index] = level;
 
             if (previousLevel < level)
             {
