@@ -15,11 +15,11 @@ namespace RoR2 {
 	public enum ItemTransformationTypeIndex { Default }
 	public enum HullClassification { Human, Golem, BeetleQueen }
 
-	public class ItemDef : ScriptableObject {
+	public class ItemDef : UnityEngine.Object {
 		public ItemIndex itemIndex;
 	}
 
-	public class BuffDef : ScriptableObject {
+	public class BuffDef : UnityEngine.Object {
 		public BuffIndex buffIndex;
 	}
 

@@ -25,8 +25,6 @@ namespace UnityEngine {
 		}
 	}
 
-	public class ScriptableObject : Object { }
-
 	public class GameObject : Object {
 		internal readonly List<Component> components = new();
 
@@ -83,23 +81,11 @@ namespace UnityEngine {
 	}
 
 	public struct Vector2 {
-		public float x, y;
-
-		public Vector2(float x, float y) {
-			this.x = x;
-			this.y = y;
-		}
+		public Vector2(float x, float y) { }
 	}
 
 	public struct Rect {
-		public float x, y, width, height;
-
-		public Rect(float x, float y, float width, float height) {
-			this.x = x;
-			this.y = y;
-			this.width = width;
-			this.height = height;
-		}
+		public Rect(float x, float y, float width, float height) { }
 	}
 
 	public static class Time {
@@ -141,10 +127,8 @@ namespace UnityEngine {
 
 	public class Sprite : Object {
 		public Texture2D texture;
-		public Rect rect;
-		public Vector2 pivot;
 
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect, pivot = pivot };
+		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
 	}
 }
 

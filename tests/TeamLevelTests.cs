@@ -66,6 +66,13 @@ public class TeamLevelTests : GameTest {
 		Assert.Equal(2u, client.teamLevels[(int)TeamIndex.Monster]);
 	}
 
+	/// <summary>Starts the teams again with a flat cost of 1024 a level</summary>
+	private void UseFlatCost() {
+		Set(UncapPlayerLevel.initialPlayerLevelCost, 1024);
+		Set(UncapPlayerLevel.playerXpMultiplier, 100f);
+		teamManager.Start();
+	}
+
 	/// <summary>With a flat cost of 1024 a level, the total experience the player team holds</summary>
 	private ulong Total => (Bar.level - 1ul) * 1024 + Bar.experience;
 
@@ -81,9 +88,7 @@ public class TeamLevelTests : GameTest {
 
 	[Fact]
 	public void KillsWorthMoreThan32BitsCountInFull() {
-		Set(UncapPlayerLevel.initialPlayerLevelCost, 1024);
-		Set(UncapPlayerLevel.playerXpMultiplier, 100f);
-		teamManager.Start();
+		UseFlatCost();
 
 		Kill(level: 1e6f, expReward: 1_000_000);
 		Assert.Equal((ulong)(1_000_000d * (1d + (1e6 - 1d) * 0.3)), Total);
@@ -91,9 +96,7 @@ public class TeamLevelTests : GameTest {
 
 	[Fact]
 	public void KillRewardsFollowTheGameBelow32BitsAndTheSpawnValueAndAmbientLevelAbove() {
-		Set(UncapPlayerLevel.initialPlayerLevelCost, 1024);
-		Set(UncapPlayerLevel.playerXpMultiplier, 100f);
-		teamManager.Start();
+		UseFlatCost();
 
 		Kill(level: 11f, expReward: 100);
 		Assert.Equal(400ul, Total);
