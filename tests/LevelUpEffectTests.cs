@@ -43,6 +43,7 @@ public class LevelUpEffectTests : GameTest {
 		// A new run forgets the times kept
 		Set(UncapPlayerLevel.levelUpEffect, true);
 		Set(UncapPlayerLevel.levelUpEffectInterval, 1);
+		Time.unscaledTime = 5f;
 		LevelUp();
 		LevelUp();
 		Assert.Equal(7, Rings);
