@@ -31,29 +31,28 @@ namespace UncapPlayerLevel
 
             // Each level cost and per-level multiplier gets a slider with bounds, while the level
             // caps and levels per level-up only have a minimum of 1.
-            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.initialPlayerLevelCost, new IntSliderConfig { min = 1, max = 1024 }));
+            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.initialPlayerLevelCost, new IntSliderConfig { min = UncapPlayerLevel.MIN_INITIAL_LEVEL_COST, max = UncapPlayerLevel.MAX_INITIAL_LEVEL_COST }));
             // The multiplier is a percentage from 100 to 1000, so a level never costs less than
             // the one before it. For example, 150 shows as "150%".
-            ModSettingsManager.AddOption(new SliderOption(UncapPlayerLevel.playerXpMultiplier, new SliderConfig { min = 100, max = 1000, FormatString = "{0:0.#}%" }));
+            ModSettingsManager.AddOption(new SliderOption(UncapPlayerLevel.playerXpMultiplier, new SliderConfig { min = UncapPlayerLevel.MIN_XP_MULTIPLICATOR, max = UncapPlayerLevel.MAX_XP_MULTIPLICATOR, FormatString = "{0:0.#}%" }));
             ModSettingsManager.AddOption(new IntFieldOption(UncapPlayerLevel.maxPlayerLevel, new IntFieldConfig { Min = 1 }));
             ModSettingsManager.AddOption(new IntFieldOption(UncapPlayerLevel.playerLevelPerLevelUps, new IntFieldConfig { Min = 1 }));
 
-            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.initialBeadLevelCost, new IntSliderConfig { min = 1, max = 1024 }));
-            ModSettingsManager.AddOption(new SliderOption(UncapPlayerLevel.beadXpMultiplier, new SliderConfig { min = 100, max = 1000, FormatString = "{0:0.#}%" }));
+            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.initialBeadLevelCost, new IntSliderConfig { min = UncapPlayerLevel.MIN_INITIAL_LEVEL_COST, max = UncapPlayerLevel.MAX_INITIAL_LEVEL_COST }));
+            ModSettingsManager.AddOption(new SliderOption(UncapPlayerLevel.beadXpMultiplier, new SliderConfig { min = UncapPlayerLevel.MIN_XP_MULTIPLICATOR, max = UncapPlayerLevel.MAX_XP_MULTIPLICATOR, FormatString = "{0:0.#}%" }));
             ModSettingsManager.AddOption(new IntFieldOption(UncapPlayerLevel.maxBeadLevel, new IntFieldConfig { Min = 1 }));
             ModSettingsManager.AddOption(new IntFieldOption(UncapPlayerLevel.beadLevelPerLevelUps, new IntFieldConfig { Min = 1 }));
 
             ModSettingsManager.AddOption(new IntFieldOption(UncapPlayerLevel.solitudePearlLevel, new IntFieldConfig { Min = 1 }));
 
             ModSettingsManager.AddOption(new CheckBoxOption(UncapPlayerLevel.levelUpEffect));
-            // An interval of 0 is allowed here, and the shown code doesn't say how an interval of
-            // 0 is treated.
-            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.levelUpEffectInterval, new IntSliderConfig { min = 0, max = 60 }));
+            // An interval of 0 turns the throttling off.
+            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.levelUpEffectInterval, new IntSliderConfig { min = 0, max = UncapPlayerLevel.MAX_LEVEL_UP_EFFECT_INTERVAL }));
             ModSettingsManager.AddOption(new CheckBoxOption(UncapPlayerLevel.levelUpSound));
-            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.levelUpSoundInterval, new IntSliderConfig { min = 0, max = 60 }));
+            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.levelUpSoundInterval, new IntSliderConfig { min = 0, max = UncapPlayerLevel.MAX_LEVEL_UP_EFFECT_INTERVAL }));
 
             ModSettingsManager.AddOption(new CheckBoxOption(UncapPlayerLevel.beadEffect));
-            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.beadEffectInterval, new IntSliderConfig { min = 0, max = 60 }));
+            ModSettingsManager.AddOption(new IntSliderOption(UncapPlayerLevel.beadEffectInterval, new IntSliderConfig { min = 0, max = UncapPlayerLevel.MAX_LEVEL_UP_EFFECT_INTERVAL }));
 
             ModSettingsManager.AddOption(new CheckBoxOption(UncapPlayerLevel.debugKeys));
             ModSettingsManager.AddOption(new KeyBindOption(UncapPlayerLevel.spawnPrayerBeadsKey));
@@ -63,13 +62,13 @@ namespace UncapPlayerLevel
 
         static Sprite LoadIcon(string pluginLocation)
         {
-            var frameMod = Path.GetDirectoryName(pluginLocation);
-            var iconPath = Path.Combine(frameMod, ICON_FILE);
+            var pluginFolder = Path.GetDirectoryName(pluginLocation);
+            var iconPath = Path.Combine(pluginFolder, ICON_FILE);
 
             // If the icon isn't next to the plugin file, the folder one level up is tried next.
             if (!File.Exists(iconPath))
             {
-                iconPath = Path.Combine(Path.GetDirectoryName(frameMod), ICON_FILE);
+                iconPath = Path.Combine(Path.GetDirectoryName(pluginFolder), ICON_FILE);
             }
 
             if (!File.Exists(iconPath)) return null;
