@@ -283,7 +283,7 @@ namespace UncapPlayerLevel {
 		/// <summary>
 		/// Shifting a ulong by 64 or more wraps in C#, so wide shifts give zero instead.
 		/// </summary>
-		private static ulong ShiftRight(ulong value, int bits) => bits < BULK_LEVEL_UPS ? value >> bits : 0;
+		private static ulong ShiftRight(ulong value, int bits) => bits < 64 ? value >> bits : 0;
 
 		/// <summary>What a level-up costs, scaled, once a number of level-ups have passed</summary>
 		private static BigInteger ScaledCostAfter(ulong levelUps, in LevelSettings settings) {

@@ -20,7 +20,7 @@ namespace UncapPlayerLevel
         /// </summary>
         static void OnCalculatedLevelChanged(On.RoR2.CharacterBody.orig_OnCalculatedLevelChanged orig, CharacterBody self, float oldLevel, float newLevel)
         {
-            orig.Invoke(self, oldLevel, newLevel);
+            orig(self, oldLevel, newLevel);
 
             // For example, going from level 3.4 to 6.1 crosses 3 levels. The original counts one
             // of them, so 2 are left.
@@ -67,7 +67,7 @@ namespace UncapPlayerLevel
             // own handling.
             if (!TeamManagerHooks.TryGetNextLevelCost(self.teamIndex, out var costForNextLevel))
             {
-                orig.Invoke(self, amount);
+                orig(self, amount);
                 return;
             }
 

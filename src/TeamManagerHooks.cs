@@ -79,7 +79,7 @@ namespace UncapPlayerLevel
                 ignoreSaveReplay = ProperSaveCompat.Enabled && ProperSaveCompat.TryLoad(teams, in settings);
             }
 
-            orig.Invoke(self);
+            orig(self);
         }
 
         static void GiveTeamExperience(On.RoR2.TeamManager.orig_GiveTeamExperience orig, TeamManager self, TeamIndex teamIndex, ulong experience)
@@ -99,7 +99,7 @@ namespace UncapPlayerLevel
 
             // The original still runs for untracked teams and while the replay is skipped, so the
             // game's state keeps being updated.
-            orig.Invoke(self, teamIndex, experience);
+            orig(self, teamIndex, experience);
         }
 
         static void SetTeamExperience(On.RoR2.TeamManager.orig_SetTeamExperience orig, TeamManager self, TeamIndex teamIndex, ulong newExperience)
