@@ -1,6 +1,4 @@
 using RoR2;
-using RoR2.UI;
-using UncapPlayerLevel;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -1,5 +1,4 @@
 using RoR2;
-using RoR2.UI;
 using System;
 using System.Collections.Generic;
 using System.Numerics;
@@ -15,7 +14,7 @@ namespace UncapPlayerLevel {
 
 		private static readonly Dictionary<CharacterMaster, WrittenBeads> written = new();
 
-		/// <summary>What the last write of this bound's counts was, to catch another mod's overwrite</summary>
+		/// <summary>What the last write of this master's counts was, to catch another mod's overwrite</summary>
 		private sealed class WrittenBeads {
 			public LevelProgress beads;
 			public uint level;

@@ -1,5 +1,4 @@
 using BepInEx.Bootstrap;
-using JetBrains.Annotations;
 using RiskOfOptions;
 using RiskOfOptions.OptionConfigs;
 using RiskOfOptions.Options;

@@ -349,8 +349,3 @@ namespace RoR2.Items {
 		public void LevelThresholdCheck() => On.RoR2.Items.OnLevelUpFreeUnlockBehavior.LevelThresholdCheckChain(_ => { })(this);
 	}
 }
-
-namespace RoR2.UI {
-	/// <summary>The game's UI namespace, which the plug-in imports but calls nothing from</summary>
-	internal static class UINamespace { }
-}
