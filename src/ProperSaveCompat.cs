@@ -5,6 +5,7 @@ using ProperSave.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Numerics;
 using System.Runtime.CompilerServices;
 
 namespace UncapPlayerLevel
@@ -96,14 +97,14 @@ namespace UncapPlayerLevel
             // The shortest array decides how many teams get restored, so a save with a different
             // team count only fills the teams both sides have.
             var count = Math.Min(teams.Length, Math.Min(TeamLevel.Length, Math.Min(TeamExperience.Length, TeamNextLevelExperience.Length)));
-            var experiences = new System.Numerics.BigInteger[count];
-            var costs = new System.Numerics.BigInteger[count];
+            var experiences = new BigInteger[count];
+            var costs = new BigInteger[count];
 
             // Every value is parsed before any team is touched, so one bad entry leaves all teams
             // unchanged instead of half restored.
             for (var i = 0; i < count; ++i)
-                if (!System.Numerics.BigInteger.TryParse(TeamExperience[i], out experiences[i]) ||
-                    !System.Numerics.BigInteger.TryParse(TeamNextLevelExperience[i], out costs[i]))
+                if (!BigInteger.TryParse(TeamExperience[i], out experiences[i]) ||
+                    !BigInteger.TryParse(TeamNextLevelExperience[i], out costs[i]))
                     return false;
 
             for (var i = 0; i < count; ++i)

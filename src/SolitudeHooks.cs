@@ -1,6 +1,7 @@
 using RoR2;
 using RoR2.Items;
 using System;
+using System.Numerics;
 using UnityEngine.Networking;
 
 namespace UncapPlayerLevel
@@ -86,15 +87,15 @@ namespace UncapPlayerLevel
 
             // The levels just paid for are turned back into money and taken off the running total.
             // Rounding up means the leftover never counts the same money twice.
-            var xpInLevels = Math.Ceiling(BigMath.Divide(earnedBigXp, costForNextLevel) / chestPerLevelFactor);
-            self.moneyEarnedSoFar = (float)Math.Max(0.0, self.moneyEarnedSoFar - xpInLevels);
+            var moneyForLevels = Math.Ceiling(BigMath.Divide(earnedBigXp, costForNextLevel) / chestPerLevelFactor);
+            self.moneyEarnedSoFar = (float)Math.Max(0.0, self.moneyEarnedSoFar - moneyForLevels);
 
-            var awardedXp = System.Numerics.BigInteger.Zero;
+            var awardedXp = BigInteger.Zero;
             if (ExperienceManager.instance)
             {
                 // Only the part the game can show as an orb goes through the experience orbs, and
                 // the rest is given straight to the team.
-                awardedXp = System.Numerics.BigInteger.Min(earnedBigXp, CharacterMaster.maxXPDisplay);
+                awardedXp = BigInteger.Min(earnedBigXp, CharacterMaster.maxXPDisplay);
 
                 var positionOffset = body.transform.position + CharacterMaster.RandomPointOnUnitSphere() * CharacterMaster.orbSpawnDistance;
                 ExperienceManager.instance.AwardExperience(positionOffset, body, (ulong)awardedXp);
